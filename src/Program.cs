@@ -122,7 +122,7 @@ class Bandeja : ApplicationContext
         if (companion != null && !companion.HasExited) return;
         try
         {
-            ProcessStartInfo psi = new ProcessStartInfo(Node(), "painel\\companion.mjs");
+            ProcessStartInfo psi = new ProcessStartInfo(Node(), Path.Combine("painel", "companion.mjs"));
             psi.WorkingDirectory = Pasta;
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
