@@ -131,7 +131,7 @@ class Bandeja : ApplicationContext
             psi.StandardOutputEncoding = Encoding.UTF8;
             psi.StandardErrorEncoding = Encoding.UTF8;
 
-            // Os logs ficam abertos enquanto o companion roda; fecham quando ele sai.
+            // Os logs ficam abertos enquanto o companion roda; fecham quando ele sai ou se nem ligar.
             StreamWriter logSaida = new StreamWriter(Path.Combine(Pasta, "painel\\saida.txt"), false, new UTF8Encoding(false));
             logSaida.AutoFlush = true;
             StreamWriter logErros = new StreamWriter(Path.Combine(Pasta, "painel\\erros.txt"), false, new UTF8Encoding(false));
@@ -152,7 +152,9 @@ class Bandeja : ApplicationContext
             };
             p.Exited += (object s, EventArgs e) =>
             {
-                try { logSaida.Dispose(); logErros.Dispose(); } catch { }
+                // Exited can arrive before the last output lines: WaitForExit() waits for both
+                // streams to end, so no callback writes to a closed log.
+                try { p.WaitForExit(); logSaida.Dispose(); logErros.Dispose(); } catch { }
                 // Sair sets saindo before Kill, so a shutdown the user asked for isn't reported as
                 // a crash.
                 if (saindo) return;
@@ -167,18 +169,20 @@ class Bandeja : ApplicationContext
                 }
                 catch { }
             };
-            p.Start();
+            try { p.Start(); }
+            catch { logSaida.Dispose(); logErros.Dispose(); throw; }
             // Async reading may only begin after Start, and both streams must be read or the child
             // can stall on a full pipe.
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
-            // This is assigned only after a successful start. On failure, the old process and the
-            // menu state stay as they were, so the user can retry.
+            // This is assigned only after a successful start. On failure, the old process stays as
+            // it was and the catch enables the menu item, so the user can retry.
             companion = p;
             itemLigar.Enabled = false;
         }
         catch (Exception ex)
         {
+            itemLigar.Enabled = true;
             icone.ShowBalloonTip(8000, "Poke Companion",
                 "Nao consegui ligar o companion: " + ex.Message + "\nO Node.js esta instalado?",
                 ToolTipIcon.Error);

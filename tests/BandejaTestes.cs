@@ -19,10 +19,10 @@ public class BandejaTestes
         return (ApplicationContext)Activator.CreateInstance(Type.GetType("Bandeja, Program", true));
     }
 
-    // Nao tem caminho publico para o icone nem para o processo do companion.
-    static T Campo<T>(ApplicationContext bandeja, string nome)
+    // Nao tem caminho publico para o icone, o processo do companion nem os logs dele.
+    static T Campo<T>(object dono, string nome)
     {
-        return (T)bandeja.GetType().GetField(nome, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(bandeja);
+        return (T)dono.GetType().GetField(nome, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dono);
     }
 
     static ToolStripItem Item(ApplicationContext bandeja, string texto)
@@ -63,7 +63,8 @@ public class BandejaTestes
     static void Desligar(ApplicationContext bandeja)
     {
         Process p = Campo<Process>(bandeja, "companion");
-        if (p != null && !p.HasExited) { p.Kill(); p.WaitForExit(); }
+        // Com prazo: WaitForExit() tambem espera a saida acabar, e o Exited da bandeja ja faz isso.
+        if (p != null && !p.HasExited) { p.Kill(); p.WaitForExit(5000); }
         Assert.True(Esperar(() => !Responde(), 10));
     }
 
@@ -94,8 +95,20 @@ public class BandejaTestes
             Assert.True(Esperar(Responde, 20));
             Assert.False(ligar.Enabled);
 
-            Campo<Process>(bandeja, "companion").Kill();
+            // Linhas que ainda chegam depois que ele morre vao para o log, sem derrubar o programa:
+            // segurar o log de saida atrasa a entrega como um disco lento.
+            Process p = Campo<Process>(bandeja, "companion");
+            object logSaida = Campo<Delegate>(p, "OutputDataReceived").Target;
+            logSaida = logSaida.GetType().GetField("logSaida").GetValue(logSaida);
+            int antes = Log().Split('\n').Length;
+            lock (logSaida)
+            {
+                for (int i = 0; i < 20; i++) Responde();
+                p.Kill();
+                Thread.Sleep(1500);
+            }
             Assert.True(Esperar(() => ligar.Enabled && icone.Text.Contains("parado"), 20));
+            Assert.True(Log().Split('\n').Length >= antes + 20);
 
             ligar.PerformClick();
             Assert.True(Esperar(Responde, 20));
@@ -156,7 +169,7 @@ public class BandejaTestes
             ApplicationContext bandeja = NovaBandeja();
             Assert.Null(Campo<Process>(bandeja, "companion"));
             Assert.False(Esperar(Responde, 3));
-            Assert.False(Item(bandeja, "Ligar de novo").Enabled);
+            Assert.True(Item(bandeja, "Ligar de novo").Enabled);
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
