@@ -197,7 +197,7 @@ class Bandeja : ApplicationContext
             req.Timeout = 3000;
             // GetResponse throws on 4xx/5xx or a timeout, so only a success status counts as
             // ready.
-            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) { return true; }
+            using (req.GetResponse()) { return true; }
         }
         catch { return false; }
     }
